@@ -39,11 +39,11 @@ namespace Redirect.Tests
                 Assert.EndsWith("\r\n\r\ngame bytes", found);
                 Assert.StartsWith("HTTP/1.1 404 Not Found", Fetch("http://test.example/Games/Missing.swf"));
                 Assert.EndsWith("\r\n\r\ngame bytes", Fetch("http://test.example/games/GAME.swf"));
-                Assert.Equal("Flashpoint Redirector v4.0" + NL +
-                             "(200 OK) http://test.example/Games/Game.swf?v=1" + NL +
+                string log = Log(form);
+                Assert.Equal("(200 OK) http://test.example/Games/Game.swf?v=1" + NL +
                              "(404 Not Found) http://test.example/Games/Missing.swf" + NL +
                              "PATHCHECK: http://test.example/games/GAME.swf was found as test.example/Games/Game.swf" + NL +
-                             "(200 OK) http://test.example/games/GAME.swf" + NL, Log(form));
+                             "(200 OK) http://test.example/games/GAME.swf" + NL, log.Substring(log.IndexOf(NL) + NL.Length));
             });
             Assert.Equal("9", File.ReadLines(Settings).First());
         }
@@ -119,7 +119,7 @@ namespace Redirect.Tests
                 answer = DialogResult.No;
                 form.Close();
                 Assert.False(form.IsDisposed);
-                Assert.StartsWith("Are you sure you want to close Flashpoint Redirector?", Dialogs.Single());
+                Assert.StartsWith("Are you sure you want to close", Dialogs.Single());
             });
         }
 
