@@ -345,15 +345,15 @@ namespace Redirect
         /// <summary>
         /// This can be called from any thread. Invoke marshals to the UI thread and blocks the
         /// caller until the text is appended, and the caret is then moved to the end so the log
-        /// follows the newest line.
+        /// follows the newest line. The lock is taken on the UI thread, so a proxy thread never
+        /// holds it while it waits for a Tools action that needs it.
         /// </summary>
         public void AddText(string text)
         {
-            lock (_lock)
-            { Invoke((MethodInvoker)(() => {
+            Invoke((MethodInvoker)(() => { lock (_lock) {
                 textBox.AppendText(text + Environment.NewLine);
                 textBox.SelectionStart = textBox.Text.Length;
-            })); }
+            } }));
         }
 
         public void ShowOnTop()

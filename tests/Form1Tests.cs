@@ -85,6 +85,13 @@ namespace Redirect.Tests
                 Click(form, "Copy all URLs");
                 Assert.Equal("", Clipboard.GetText());
                 Assert.Equal(new[] { "Copied all text", "Copied 3 URLs", "Copied 1 404 Not Found URLs", "Copied 1 PATHCHECK warnings", "Copied 0 URLs" }, Dialogs);
+                // A proxy thread logs while the UI thread is busy; a Tools click must not wait for that thread
+                var proxyThread = new Thread(() => form.AddText("(200 OK) http://a.example/y"));
+                proxyThread.Start();
+                Thread.Sleep(200);
+                Click(form, "Copy all text");
+                while (proxyThread.IsAlive) Application.DoEvents();
+                Assert.Equal("(200 OK) http://a.example/y" + NL, Log(form));
             });
         }
 
