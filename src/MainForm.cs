@@ -1,16 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.IO;
 using System.Reflection;
 using System.Security;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Titanium.Web.Proxy;
-using Titanium.Web.Proxy.EventArguments;
-using Titanium.Web.Proxy.Models;
-using ThreadState = System.Threading.ThreadState;
 
 namespace Redirect
 {
