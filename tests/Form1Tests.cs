@@ -142,7 +142,7 @@ namespace Redirect.Tests
         [Fact]
         public void ClearArgumentTurnsTheSystemProxyOffOrSaysItCouldNot()
         {
-            File.WriteAllText(Settings, "3\n127.0.0.1:8888\n<-loopback>\n\n");
+            File.WriteAllText(Settings, "3\n127.0.0.1:" + ProxyController.Port + "\n<-loopback>\n\n");
             Program.Main(new[] { "/clear" });
             Assert.Equal(new[] { "9", "", "<-loopback>", "" }, File.ReadAllLines(Settings));
             File.Delete(Settings);
